@@ -1,0 +1,9 @@
+#!/bin/sh
+# Writes the setup's stand-in payload into its Resources/: WebView2Setup.exe and app.msi (see README).
+# A release puts the real files there instead. Needs the .NET SDK and wixl.
+set -e
+cd "$(dirname "$0")"
+resources=../src/3___________________/DataMatrixScan-Setup/Resources
+dotnet build StandIn -c Release -nologo -v q
+cp StandIn/bin/Release/net48/StandIn.exe "$resources/WebView2Setup.exe"
+wixl -D StandIn=StandIn/bin/Release/net48/StandIn.exe -o "$resources/app.msi" app.wxs
