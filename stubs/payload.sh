@@ -4,6 +4,7 @@
 set -e
 cd "$(dirname "$0")"
 resources=../src/3___________________/DataMatrixScan-Setup/Resources
+standin=StandIn/bin/Release/net48/StandIn.exe
 dotnet build StandIn -c Release -nologo -v q
-cp StandIn/bin/Release/net48/StandIn.exe "$resources/WebView2Setup.exe"
-wixl -D StandIn=StandIn/bin/Release/net48/StandIn.exe -o "$resources/app.msi" app.wxs
+cp "$standin" "$resources/WebView2Setup.exe"
+wixl -D StandIn="$standin" -o "$resources/app.msi" app.wxs
