@@ -3,7 +3,7 @@
 # A release puts the real files there instead. Needs the .NET SDK and wixl.
 set -e
 cd "$(dirname "$0")"
-resources=../src/3___________________/DataMatrixScan-Setup/Resources
+resources=../src/DataScanSetup/Resources
 standin=StandIn/bin/Release/net48/StandIn.exe
 dotnet build StandIn -c Release -nologo -v q
 cp "$standin" "$resources/WebView2Setup.exe"
